@@ -42,6 +42,7 @@ namespace ConsoleLauncher
 
         static void Main(string[] args)
         {
+            Costura.AssemblyLoader.Attach();
             Debug.WriteLine("Installing BrokenRanks...");
             debug("Hello!");
 

@@ -149,7 +149,7 @@ namespace Costura
         
         static AssemblyLoader()
         {
-            assemblyNames.Add("ionic.zip.reduced", "costura.ionic.zip.reduced.dll.zip");
+            assemblyNames.Add("dotnetzip", "costura.dotnetzip.dll.zip");
         }
 
         static ResolveEventHandler h;
