@@ -1,0 +1,1 @@
+https://download.gameportal.example/test/
