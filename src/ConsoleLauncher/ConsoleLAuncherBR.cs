@@ -126,31 +126,43 @@ namespace ConsoleLauncher
                     using (WebClient client = new WebClient())
                     {
                         client.Headers.Add("user-agent", userAgentString);
-                        downloadDomain = (new StreamReader(client.OpenRead(loginUrl)).ReadToEnd());
+                        using (StreamReader reader = new StreamReader(client.OpenRead(loginUrl)))
+                        {
+                            downloadDomain = reader.ReadToEnd();
+                        }
                         client.Dispose();
                     }                    
                     debug("Download domain: " + downloadDomain);
                     consoleUrl = downloadDomain + "pc/console/";
                     launcherUrl = downloadDomain + "pc/launcher/";
                     clientUrl = downloadDomain + "pc/client/";
-                    CheckLauncherVersion();
                 }
                 catch (Exception ex)
                 {
                     debug("Can't connect to: " + loginUrl);
                     ++count;
                     ChooseURL(count);
+                    return;
                 }
+                CheckLauncherVersion();
             }
             
         }
 
         private static void ClearVerFiles()
         {
-            File.Delete(launcherFolderPath + "\\ver");
+            try
+            {
+                File.Delete(launcherFolderPath + "\\ver");
+            }
+            catch (DirectoryNotFoundException) { }
             File.Delete(AssemblyDirectory + "\\ver");
-            File.Delete(AssemblyDirectory + "\\client\\ver");
-            File.Delete(AssemblyDirectory + "\\client\\zip_step");
+            try
+            {
+                File.Delete(AssemblyDirectory + "\\client\\ver");
+                File.Delete(AssemblyDirectory + "\\client\\zip_step");
+            }
+            catch (DirectoryNotFoundException) { }
             debug("ver files deleted");
         }
 
@@ -163,7 +175,10 @@ namespace ConsoleLauncher
                 using (WebClient client = new WebClient())
                 {
                     client.Headers.Add("user-agent", userAgentString);
-                    OnlineVersion = (new StreamReader(client.OpenRead(launcherUrl + "ver")).ReadToEnd());
+                    using (StreamReader reader = new StreamReader(client.OpenRead(launcherUrl + "ver")))
+                    {
+                        OnlineVersion = reader.ReadToEnd();
+                    }
                     debug("Newest launcher version is: " + OnlineVersion);
                     client.Dispose();
                 }
@@ -172,6 +187,7 @@ namespace ConsoleLauncher
             {
                 debug(ex.StackTrace);
                 debug("Can't connect to: " + launcherUrl + "ver");
+                LauncherReady();
                 if (debugFlag)
                 {
                     debug("PRESS ENTER TO EXIT");
@@ -306,6 +322,7 @@ namespace ConsoleLauncher
             catch (Exception e)
             {
                 debug("Error2: " + e.StackTrace);
+                LauncherReady();
                 if (debugFlag)
                 {
                     Debug.ReadLine();
@@ -348,7 +365,10 @@ namespace ConsoleLauncher
                 using (WebClient client = new WebClient())
                 {
                     client.Headers.Add("user-agent", userAgentString);
-                    newestVersion = (new StreamReader(client.OpenRead(remoteVersionPath)).ReadToEnd());
+                    using (StreamReader reader = new StreamReader(client.OpenRead(remoteVersionPath)))
+                    {
+                        newestVersion = reader.ReadToEnd();
+                    }
                     client.Dispose();
                 }                
                 debug("Newest client version is: " + newestVersion);
@@ -388,7 +408,10 @@ namespace ConsoleLauncher
                 using (WebClient client = new WebClient())
                 {
                     client.Headers.Add("user-agent", userAgentString);
-                    newestVersion = (new StreamReader(client.OpenRead(clientUrl + "ver")).ReadToEnd());
+                    using (StreamReader reader = new StreamReader(client.OpenRead(clientUrl + "ver")))
+                    {
+                        newestVersion = reader.ReadToEnd();
+                    }
                     client.Dispose();
                 }
                 debug("Newest client version is: " + newestVersion);                

@@ -7,8 +7,8 @@ using Xunit;
 namespace ConsoleLauncher.Tests
 {
     // Runs the built ConsoleLauncher.exe under Mono against the stand-in servers of stubs/ (bash stubs/start).
-    // Under Mono the Windows-only writability check throws after the version decision and the run ends in
-    // the retry prompt, so a run is killed once the awaited line is in its debugLog.
+    // Under Mono the Windows-only writability check throws after the version decision and ends the run;
+    // a run that goes on is killed once the awaited line is in its debugLog.
     public class LauncherRunTests
     {
         static readonly string BuildDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
