@@ -51,7 +51,10 @@ namespace ConsoleLauncher
                 using (WebClient client = new WebClient())
                 {
                     client.Headers.Add("user-agent", userAgentString);
-                    OnlineVersion = (new StreamReader(client.OpenRead(launcherUrl + "ver")).ReadToEnd());
+                    using (StreamReader reader = new StreamReader(client.OpenRead(launcherUrl + "ver")))
+                    {
+                        OnlineVersion = reader.ReadToEnd();
+                    }
                     debug("Newest launcher version is: " + OnlineVersion);
                 }
             }
@@ -140,27 +143,35 @@ namespace ConsoleLauncher
                 return;                
             }
             debug("Yay! It's writable");
-            using(WebClient client = new WebClient())
+            try
             {
-                debug("Downloading launcher...");
-                client.DownloadFile(launcherUrl + launcherZipFile, rootDir + "/" + launcherZipFile);                
-                debug("Downloaded zip file!");
-
-                string zipPath = rootDir + "/launcher.zip";
-                string extractPath = rootDir + "/launcher/";
-
-                if (Directory.Exists(extractPath))
+                using(WebClient client = new WebClient())
                 {
-                    debug("Deleting launcher folder.");
-                    Directory.Delete(extractPath, true);
-                }
+                    debug("Downloading launcher...");
+                    client.DownloadFile(launcherUrl + launcherZipFile, rootDir + "/" + launcherZipFile);                
+                    debug("Downloaded zip file!");
+
+                    string zipPath = rootDir + "/launcher.zip";
+                    string extractPath = rootDir + "/launcher/";
+
+                    if (Directory.Exists(extractPath))
+                    {
+                        debug("Deleting launcher folder.");
+                        Directory.Delete(extractPath, true);
+                    }
                 
-                using (ZipFile zipFile = ZipFile.Read(zipPath))
-                {                    
-                    zipFile.ExtractAll(extractPath);                
+                    using (ZipFile zipFile = ZipFile.Read(zipPath))
+                    {                    
+                        zipFile.ExtractAll(extractPath);                
+                    }
+                    debug("Extracted zip file!");
+                    File.Delete(zipPath);
+                    LauncherReady();
                 }
-                debug("Extracted zip file!");
-                File.Delete(zipPath);
+            }
+            catch (Exception e)
+            {
+                debug("Error2: " + e.StackTrace);
                 LauncherReady();
             }
         }
@@ -197,8 +208,11 @@ namespace ConsoleLauncher
             string currentVersion = "0.0";
             try
             {
-                var client = new WebClient();
-                newestVersion = (new StreamReader(client.OpenRead(remoteVersionPath)).ReadToEnd());
+                using (var client = new WebClient())
+                using (StreamReader reader = new StreamReader(client.OpenRead(remoteVersionPath)))
+                {
+                    newestVersion = reader.ReadToEnd();
+                }
                 debug("Newest client version is: " + newestVersion);
 
             }
@@ -233,8 +247,11 @@ namespace ConsoleLauncher
             string currentVersion = "0.0";
             try
             {
-                var client = new WebClient();
-                newestVersion = (new StreamReader(client.OpenRead(clientUrl + "ver")).ReadToEnd());
+                using (var client = new WebClient())
+                using (StreamReader reader = new StreamReader(client.OpenRead(clientUrl + "ver")))
+                {
+                    newestVersion = reader.ReadToEnd();
+                }
                 debug("Newest client version is: " + newestVersion);
 
             }
