@@ -120,9 +120,12 @@ namespace Costura
 
 		public static Assembly ResolveAssembly(string assemblyName)
 		{
-			if (nullCache.ContainsKey(assemblyName))
+			lock (nullCache)
 			{
-				return null;
+				if (nullCache.ContainsKey(assemblyName))
+				{
+					return null;
+				}
 			}
 
 			var name = new AssemblyName(assemblyName);
@@ -135,9 +138,12 @@ namespace Costura
 			var assembly = ReadFromEmbeddedResources(assemblyNames, symbolNames, name);
 			if (assembly == null)
 			{
-				nullCache.Add(assemblyName, true);
+				lock (nullCache)
+				{
+					nullCache[assemblyName] = true;
+				}
 
-				if (name.Flags == AssemblyNameFlags.Retargetable)
+				if ((name.Flags & AssemblyNameFlags.Retargetable) == AssemblyNameFlags.Retargetable)
 				{
 					assembly = Assembly.Load(name);
 				}
