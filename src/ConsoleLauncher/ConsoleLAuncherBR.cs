@@ -8,8 +8,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Windows.Forms;
 using Ionic.Zip;
-using Debug = System.Console;
-using DirectoryNotFoundException = System.IO.DirectoryNotFoundException;
 
 namespace ConsoleLauncher
 {
@@ -43,7 +41,7 @@ namespace ConsoleLauncher
         static void Main(string[] args)
         {
             Costura.AssemblyLoader.Attach();
-            Debug.WriteLine("Installing BrokenRanks...");
+            Console.WriteLine("Installing BrokenRanks...");
             debug("Hello!");
 
             rootDir = AssemblyDirectory;
@@ -52,7 +50,7 @@ namespace ConsoleLauncher
             bootExePath = rootDir + "\\ConsoleLauncher.exe";
             if (File.Exists(rootDir + "\\DEBUG"))
             {
-                Debug.WriteLine("[DEBUG]");
+                Console.WriteLine("[DEBUG]");
                 debugFlag = true;
                 debugLog = true;
             }
@@ -70,7 +68,7 @@ namespace ConsoleLauncher
 
                 if (args[0].Equals("clear"))
                 {
-                    Debug.WriteLine("[Close Launcher]");
+                    Console.WriteLine("[Close Launcher]");
                     debug("[Close Launcher]");
                     System.Threading.Thread.Sleep(1000);
                     if (!IsDirectoryWritable(rootDir))
@@ -84,7 +82,7 @@ namespace ConsoleLauncher
             }            
             if (File.Exists(rootDir + "\\TEST"))
             {
-                Debug.WriteLine("[TEST]");
+                Console.WriteLine("[TEST]");
                 testFlag = true;
             }
             
@@ -97,16 +95,16 @@ namespace ConsoleLauncher
 
             if (count >= servers.Length)
             {
-                Debug.WriteLine("All servers are unavailable.");
-                Debug.WriteLine("Press ENTER to retry or ESC to exit.");
-                var key = Debug.ReadKey();
+                Console.WriteLine("All servers are unavailable.");
+                Console.WriteLine("Press ENTER to retry or ESC to exit.");
+                var key = Console.ReadKey();
                 if (key.Key == ConsoleKey.Escape)
                 {
-                    Debug.WriteLine("Closing Broken Ranks Console...");
+                    Console.WriteLine("Closing Broken Ranks Console...");
                     System.Threading.Thread.Sleep(2000);
                     return;
                 }
-                Debug.WriteLine("Retrying to connect...");
+                Console.WriteLine("Retrying to connect...");
                 System.Threading.Thread.Sleep(2000);
                 ChooseURL(0);
 
@@ -191,7 +189,7 @@ namespace ConsoleLauncher
                 if (debugFlag)
                 {
                     debug("PRESS ENTER TO EXIT");
-                    Debug.ReadLine();
+                    Console.ReadLine();
                 }
                 return;
             }
@@ -316,7 +314,7 @@ namespace ConsoleLauncher
                 LauncherReady();
                 if (debugFlag)
                 {
-                    Debug.ReadLine();
+                    Console.ReadLine();
                 }
             }
             catch (Exception e)
@@ -325,7 +323,7 @@ namespace ConsoleLauncher
                 LauncherReady();
                 if (debugFlag)
                 {
-                    Debug.ReadLine();
+                    Console.ReadLine();
                 }
             }
             
@@ -448,7 +446,7 @@ namespace ConsoleLauncher
             if (debugFlag)
             {
                 debug("Start app? [ENTER]");
-                Debug.ReadLine();
+                Console.ReadLine();
                 StartApp(exePath, adminRights, "");
             } else
             {
@@ -472,7 +470,7 @@ namespace ConsoleLauncher
             {
                 if (ex.NativeErrorCode == 1223)
                 {
-                    Debug.Write("Why you no select Yes?");
+                    Console.Write("Why you no select Yes?");
                 }
                 else
                 {
@@ -547,7 +545,7 @@ namespace ConsoleLauncher
         {
             if (debugFlag)
             {
-                Debug.WriteLine(msg);
+                Console.WriteLine(msg);
             }
 
             if (debugLog)

@@ -9,7 +9,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Windows.Forms;
 using Ionic.Zip;
-using Debug = System.Console;
 
 namespace ConsoleLauncher
 {
@@ -295,7 +294,7 @@ namespace ConsoleLauncher
             {
                 if (ex.NativeErrorCode == 1223)
                 {
-                    Debug.Write("Why you no select Yes?");
+                    Console.Write("Why you no select Yes?");
                 }
                 else
                 {
@@ -370,7 +369,7 @@ namespace ConsoleLauncher
         {
             if (debugFlag)
             {
-                Debug.WriteLine(msg);
+                Console.WriteLine(msg);
             }
         }
     }
