@@ -196,7 +196,7 @@ namespace ConsoleLauncher
 
             try {
                 debug("check launcher version in: " + launcherFolderPath + "\\ver");
-                CurrentVersion = (File.ReadAllText(launcherFolderPath + "\\ver", System.Text.Encoding.UTF8));
+                CurrentVersion = File.ReadAllText(launcherFolderPath + "\\ver", System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
             {
@@ -233,7 +233,6 @@ namespace ConsoleLauncher
             }
 
             string swfUrl = launcherUrl + launcherSwfFile;
-            string swfName = launcherSwfFile;
            
             try
             {
@@ -241,7 +240,7 @@ namespace ConsoleLauncher
                 {
                     debug("Downloading launcher update...");
                     client.Headers.Add("user-agent", userAgentString);
-                    client.DownloadFile(swfUrl, launcherFolderPath + "/" + swfName);
+                    client.DownloadFile(swfUrl, launcherFolderPath + "/" + launcherSwfFile);
                     debug("Downloaded swf!");
                     client.Dispose();
                 }
@@ -378,7 +377,7 @@ namespace ConsoleLauncher
             }
             try
             {
-                currentVersion = (File.ReadAllText(localVersionPath, System.Text.Encoding.UTF8));
+                currentVersion = File.ReadAllText(localVersionPath, System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
             {
@@ -422,7 +421,7 @@ namespace ConsoleLauncher
             try
             {
                 
-                currentVersion = (File.ReadAllText(rootDir + "\\client\\ver", System.Text.Encoding.UTF8));
+                currentVersion = File.ReadAllText(rootDir + "\\client\\ver", System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
             {
@@ -465,7 +464,7 @@ namespace ConsoleLauncher
             }
             try
             {
-                Process ps = Process.Start(startInfo);
+                Process.Start(startInfo);
             } catch (System.ComponentModel.Win32Exception ex)
             {
                 if (ex.NativeErrorCode == 1223)

@@ -68,7 +68,7 @@ namespace ConsoleLauncher
             try
             {
                 debug("check launcher version in: " + launcherFolderPath + "\\ver");
-                CurrentVersion = (File.ReadAllText(launcherFolderPath + "\\ver", System.Text.Encoding.UTF8));
+                CurrentVersion = File.ReadAllText(launcherFolderPath + "\\ver", System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
             {
@@ -106,14 +106,13 @@ namespace ConsoleLauncher
             }
 
             string swfUrl = launcherUrl + launcherSwfFile;
-            string swfName = launcherSwfFile;
 
             try
             {
                 using (WebClient client = new WebClient())
                 {
                     debug("Downloading launcher update...");                    
-                    client.DownloadFile(swfUrl, launcherFolderPath + "/" + swfName);
+                    client.DownloadFile(swfUrl, launcherFolderPath + "/" + launcherSwfFile);
                     client.DownloadFile(launcherUrl + "ver", launcherFolderPath + "/ver");
                     debug("Downloaded!");
                     LauncherReady();
@@ -221,7 +220,7 @@ namespace ConsoleLauncher
             }
             try
             {
-                currentVersion = (File.ReadAllText(localVersionPath, System.Text.Encoding.UTF8));
+                currentVersion = File.ReadAllText(localVersionPath, System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
             {
@@ -260,7 +259,7 @@ namespace ConsoleLauncher
             }
             try
             {
-                currentVersion = (File.ReadAllText(rootDir + "\\client\\ver", System.Text.Encoding.UTF8));
+                currentVersion = File.ReadAllText(rootDir + "\\client\\ver", System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
             {
@@ -288,7 +287,7 @@ namespace ConsoleLauncher
             }
             try
             {
-                Process ps = Process.Start(startInfo);
+                Process.Start(startInfo);
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
